@@ -88,6 +88,8 @@ namespace DRAVALIN.Device
 			this.m_DataBits = 8;
 			this.m_StopBits = 0;
 			this.m_ReadTimeout = 1000;
+			this.m_Timeout = 1000;
+			this.m_FanSpeed = new int[4];
 
             m_DelegateOnReadData = null;
             m_OnResponse = null;
@@ -100,6 +102,7 @@ namespace DRAVALIN.Device
             m_Timer1 = new System.Timers.Timer();
             m_Timer1.Interval = 20;
             m_Timer1.Enabled = false;
+            m_Timer1.Elapsed += HandleOnStatusTimer;
 
             SGCommand = 0x00;
             m_SerialPort.OnResponseByte = new UTRS232.DelegateOnNotifyByte(ReadSGData);
@@ -527,14 +530,14 @@ namespace DRAVALIN.Device
                 XmlElement pXmlElement = m_Element as XmlElement;
                 if (null != pXmlElement)
                 {
-                    this.LoadSpecificAttribute(pXmlElement);
+                    this.LoadSpecificAttribute(pXmlElement.SelectSingleNode("SpecificAtt") as XmlElement);
                 }
                 else
                 {
                     XElement pXElement = m_Element as XElement;
                     if (null != pXElement)
                     {
-                        this.LoadSpecificAttribute(pXElement);
+                        this.LoadSpecificAttribute(pXElement.Element("SpecificAtt"));
                     }
                 }
             }
@@ -561,6 +564,14 @@ namespace DRAVALIN.Device
                     // the null is passed on and UpdateSpecificAttribute writes nothing.
                     pXmlElement = pXmlElement.SelectSingleNode("SpecificAtt") as XmlElement;
                     this.UpdateSpecificAttribute(pXmlElement);
+                }
+                else
+                {
+                    XElement pXElement = m_Element as XElement;
+                    if (null != pXElement)
+                    {
+                        this.UpdateSpecificAttribute(pXElement.Element("SpecificAtt"));
+                    }
                 }
             }
         }
@@ -634,14 +645,12 @@ namespace DRAVALIN.Device
             get { return m_SerialPort.StopBits; }
         }
 
-        /// <summary>
-        /// Only the port is changed here; m_ReadTimeout, which is saved, keeps its old value.
-        /// </summary>
         public int ReadTimeOut
         {
             set
             {
                 this.m_SerialPort.ReadTimeOut = value;
+                this.m_ReadTimeout = value;
             }
 
             get { return m_SerialPort.ReadTimeOut; }
@@ -711,6 +720,30 @@ namespace DRAVALIN.Device
 
             if (this.m_OnResponse != null)
                 this.m_OnResponse(aMessage);
+
+            if (this.m_DelegateOnReadData != null)
+                this.m_DelegateOnReadData(aMessage, this.m_nDriverID);
+        }
+
+        /// <summary>
+        /// Ends the status poll once the reply ends with "\n" or m_Timeout ms have passed: the whole
+        /// numbers in the reply are the speeds of fan 1, 2, ... in order.
+        /// </summary>
+        private void HandleOnStatusTimer(object sender, System.Timers.ElapsedEventArgs e)
+        {
+            // A tick queued before the poll ended finds the timer stopped.
+            if (!m_Timer1.Enabled || (!m_ReadData.EndsWith("\n") && Environment.TickCount - m_Time < m_Timeout))
+                return;
+            m_Timer1.Enabled = false;
+            m_Count = 0;
+            foreach (string strValue in m_ReadData.Split(new char[] { ' ', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                int nValue;
+                if (m_Count < m_FanSpeed.Length && int.TryParse(strValue, out nValue))
+                    m_FanSpeed[m_Count++] = nValue;
+            }
+            if (m_DelegateOnGetResult != null)
+                m_DelegateOnGetResult(m_ReadData, m_nDriverID);
         }
 
         private void HandleOnTimeOut(string aMessage)
