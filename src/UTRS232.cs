@@ -73,13 +73,11 @@ namespace DRAVALIN.Connect
         public bool DtrEnable
         {
             set { m_SerialPort.DtrEnable = value; }
-            get { return m_SerialPort.DtrEnable; }
         }
 
         public bool RtsEnable
         {
             set { m_SerialPort.RtsEnable = value; }
-            get { return m_SerialPort.RtsEnable; }
         }
 
         public bool IsOpen
