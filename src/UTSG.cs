@@ -238,6 +238,10 @@ namespace DRAVALIN.Device
                             strReturn = "SG_Multi: " + Point.ToString();
                         else if (SGCommand == SG_LineTrigger)
                             strReturn = "SG_LineTriggerLength: " + Point.ToString();
+                        else if (SGCommand == SG_DIRFLAG)
+                            strReturn = "SG_TriggerDir: " + Point.ToString();
+                        else if (SGCommand == SG_PAGE_CHANNEL)
+                            strReturn = "SG_PageChannel: " + Point.ToString();
                         else
                             strReturn = "CCD " + (SGCommand - SG_OTHER) + " start position " + Point.ToString();
                     }

@@ -70,6 +70,11 @@ namespace DRAVALIN.Device.Tests
                 pDevice.SG_StartPosition(UTSG.SG_WRITE, 2, 3000);
                 pDevice.SG_StartPosition(UTSG.SG_READ, 2, 0);
                 AssertReply("CCD 2 start position 3000");
+                pDevice.SendCommandToSG(UTSG.SG_READ, UTSG.SG_PAGE_CHANNEL, 0);
+                AssertReply("SG_PageChannel: 0");
+                pDevice.SG_TriggerDir(UTSG.SG_WRITE, UTSG.SG_POSITIVE);
+                pDevice.SG_TriggerDir(UTSG.SG_READ, 0);
+                AssertReply("SG_TriggerDir: 1");
                 pDevice.SG_ClearPosition(UTSG.SG_WRITE, 7);
                 pDevice.SG_ClearPosition(UTSG.SG_READ, 0);
                 AssertReply("SG Position: 7");
