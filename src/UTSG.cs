@@ -124,6 +124,7 @@ namespace DRAVALIN.Device
         #region
         public override void Dispose()
         {
+            m_Timer1.Enabled = false;
             if (null != m_SerialPort)
             {
                 m_SerialPort.Close();
@@ -378,6 +379,7 @@ namespace DRAVALIN.Device
                 // them.
                 this.m_SerialPort.OnResponse = new UTRS232.DelegateOnNotify(HandleOnResponse);
                 this.m_SerialPort.OnTimeOut = new UTRS232.DelegateOnNotify(HandleOnTimeOut);
+                this.m_SerialPort.OnResponseByte = new UTRS232.DelegateOnNotifyByte(ReadSGData);
                 this.m_SerialPort.DtrEnable = true;
                 this.m_SerialPort.RtsEnable = true;
                 bRet = base.Initiate();
@@ -844,8 +846,7 @@ namespace DRAVALIN.Device
             {
                 reader = pXElement.CreateReader();
                 XmlDocument xDoc = new XmlDocument();
-                // A second reader is created here and is not the one closed in finally.
-                xEle = xDoc.ReadNode(pXElement.CreateReader())
+                xEle = xDoc.ReadNode(reader)
                     as XmlElement;
             }
             catch
