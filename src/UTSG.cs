@@ -151,10 +151,9 @@ namespace DRAVALIN.Device
         {
             // Stored so ReadSGData can label the reply; each call overwrites it, so replies must
             // come back before the next command is sent.
-            SGCommand = (byte)Command;
+            SGCommand = Command;
 
             Byte[] WriteData = new Byte[1];
-            Byte[] IData = new Byte[4];
 
             WriteData[0] = SG_START;	// Header
             this.m_SerialPort.Write(WriteData);
@@ -169,20 +168,16 @@ namespace DRAVALIN.Device
             // in-memory value is the high byte. Example: 1000 (0x000003E8) goes out as 00 00 03
             // E8. The full frame is 8 bytes: AA, RW, Command, four value bytes, 55.
             int* pI = &Position;
-            IData[0] = *((byte*)pI + 3);
-            IData[1] = *((byte*)pI + 2);
-            IData[2] = *((byte*)pI + 1);
-            IData[3] = *((byte*)pI);
-            WriteData[0] = IData[0];
+            WriteData[0] = *((byte*)pI + 3);
             this.m_SerialPort.Write(WriteData);
 
-            WriteData[0] = IData[1];
+            WriteData[0] = *((byte*)pI + 2);
             this.m_SerialPort.Write(WriteData);
 
-            WriteData[0] = IData[2];
+            WriteData[0] = *((byte*)pI + 1);
             this.m_SerialPort.Write(WriteData);
 
-            WriteData[0] = IData[3];
+            WriteData[0] = *((byte*)pI);
             this.m_SerialPort.Write(WriteData);
 
             WriteData[0] = SG_END;	// TAIL
@@ -209,7 +204,6 @@ namespace DRAVALIN.Device
         {
             //  如果有資料作一些動作 
             string strReturn = "";
-            Byte[] PointPtr = new Byte[4];
             for (int i = 0; i < ResponseMsg.Length; ++i)
             {
                 if (ResponseMsg[i] == 0x20)
@@ -220,14 +214,10 @@ namespace DRAVALIN.Device
                         // 20 yields Point = 1000.
                         int Point = 0;
                         int* pPoint = &Point;
-                        PointPtr[0] = ResponseMsg[i - 1];
-                        PointPtr[1] = ResponseMsg[i - 2];
-                        PointPtr[2] = ResponseMsg[i - 3];
-                        PointPtr[3] = ResponseMsg[i - 4];
-                        *((byte*)pPoint + 0) = PointPtr[0];
-                        *((byte*)pPoint + 1) = PointPtr[1];
-                        *((byte*)pPoint + 2) = PointPtr[2];
-                        *((byte*)pPoint + 3) = PointPtr[3];
+                        *((byte*)pPoint + 0) = ResponseMsg[i - 1];
+                        *((byte*)pPoint + 1) = ResponseMsg[i - 2];
+                        *((byte*)pPoint + 2) = ResponseMsg[i - 3];
+                        *((byte*)pPoint + 3) = ResponseMsg[i - 4];
                         // The label comes from SGCommand, the last command sent, not from the
                         // reply itself, so a reply arriving after a newer command has been sent is
                         // labelled with the newer one.
@@ -310,7 +300,7 @@ namespace DRAVALIN.Device
 
             // The command byte is SG_OTHER plus ScanID; ScanID above 63 makes the sum pass 255 and
             // the byte cast wraps it.
-            SendCommandToSG(RW, (byte)((int)SG_OTHER + (int)ScanID), (int)TriggerPos);
+            SendCommandToSG(RW, (byte)(SG_OTHER + ScanID), TriggerPos);
             if (RW != SG_WRITE)
             {
                 System.Threading.Thread.Sleep(100);
@@ -480,7 +470,7 @@ namespace DRAVALIN.Device
         /// </summary>
         public virtual bool Connect()
         {
-            bool bRet = false;// m_SerialPort 
+            bool bRet = false;
             if (null != this.m_SerialPort)
             {
                 if (!m_SerialPort.IsOpen)
@@ -634,7 +624,7 @@ namespace DRAVALIN.Device
             set
             {
                 this.m_SerialPort.DataBits = value;
-                this.m_DataBits = (int)value;
+                this.m_DataBits = value;
             }
 
             get { return m_SerialPort.DataBits; }
