@@ -63,7 +63,7 @@ namespace DRAVALIN.Device
         private DelegateOnReadData m_OnResponseFinish;
         private UTSGSettingForm m_SettingForm;
         protected string m_ReadData = "";
-        private System.Timers.Timer m_Timer1;
+        private System.Timers.Timer m_StatusTimer;
         public int m_nDriverID; // multiple Driver ID in same process
         private readonly string ELEMENT_SPECIFICATT_COMPORT = "COMPort";
 
@@ -99,10 +99,10 @@ namespace DRAVALIN.Device
 
             m_SerialPort = new UTRS232();
 
-            m_Timer1 = new System.Timers.Timer();
-            m_Timer1.Interval = 20;
-            m_Timer1.Enabled = false;
-            m_Timer1.Elapsed += HandleOnStatusTimer;
+            m_StatusTimer = new System.Timers.Timer();
+            m_StatusTimer.Interval = 20;
+            m_StatusTimer.Enabled = false;
+            m_StatusTimer.Elapsed += HandleOnStatusTimer;
 
             SGCommand = 0x00;
             m_SerialPort.OnResponseByte = new UTRS232.DelegateOnNotifyByte(ReadSGData);
@@ -124,7 +124,7 @@ namespace DRAVALIN.Device
         #region
         public override void Dispose()
         {
-            m_Timer1.Enabled = false;
+            m_StatusTimer.Enabled = false;
             if (null != m_SerialPort)
             {
                 m_SerialPort.Close();
@@ -675,7 +675,7 @@ namespace DRAVALIN.Device
             if ((m_SerialPort != null) && (m_SerialPort.IsOpen))
             {
                 m_Time = Environment.TickCount;
-                m_Timer1.Enabled = true;
+                m_StatusTimer.Enabled = true;
                 m_Count = 0;
                 m_ReadData = "";
                 for (int i = 0; i < m_FanSpeed.Length; i++)
@@ -728,9 +728,9 @@ namespace DRAVALIN.Device
         private void HandleOnStatusTimer(object sender, System.Timers.ElapsedEventArgs e)
         {
             // A tick queued before the poll ended finds the timer stopped.
-            if (!m_Timer1.Enabled || (!m_ReadData.EndsWith("\n") && Environment.TickCount - m_Time < m_Timeout))
+            if (!m_StatusTimer.Enabled || (!m_ReadData.EndsWith("\n") && Environment.TickCount - m_Time < m_Timeout))
                 return;
-            m_Timer1.Enabled = false;
+            m_StatusTimer.Enabled = false;
             m_Count = 0;
             foreach (string strValue in m_ReadData.Split(new char[] { ' ', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
