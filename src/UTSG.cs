@@ -331,9 +331,9 @@ namespace DRAVALIN.Device
 
         public void SG_ClearData()
         {
-            // SG_CLEARALL is sent both as the read/write byte and as the command, with value 0;
+            // SG_CLEARALL is sent both as the read/write byte and as the command, with no data;
             // the 100 ms wait is always taken here.
-            SendCommandToSG(SG_CLEARALL, SG_CLEARALL, 0);
+            SendCommandToSG(SG_CLEARALL, SG_CLEARALL, SG_NODATA);
             System.Threading.Thread.Sleep(100);
         }
 
